@@ -1,0 +1,6 @@
+namespace LorsaRel.Pages
+{
+    public partial class MainPage : ContentPage
+    {
+    }
+}

@@ -180,7 +180,7 @@ namespace MonitorApp
             
             // The dialog receives the live scanner, WebSocket and updater instances, not copies of
             // their settings.
-            using (var dialog = new Views.SettingsDialog(currentToken, currentUrl, _scanner, _webSocketService, _autoUpdater))
+            using (var dialog = new SettingsDialog(currentToken, currentUrl, _scanner, _webSocketService, _autoUpdater))
             {
                 if (dialog.ShowDialog() == DialogResult.OK)
                 {

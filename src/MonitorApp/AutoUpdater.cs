@@ -9,7 +9,7 @@ namespace MonitorApp
 {
     public class AutoUpdater
     {
-        private const string UPDATE_URL = "https://updates.example/version.xml";
+        private static readonly string UPDATE_URL = (System.Configuration.ConfigurationManager.AppSettings["UpdateBaseUrl"] ?? "https://updates.example") + "/version.xml";
 
         private string _currentVersion;
         private Timer _checkTimer;

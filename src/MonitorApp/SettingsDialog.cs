@@ -146,7 +146,6 @@ namespace MonitorApp
                 FlatStyle = FlatStyle.Flat,
                 Location = new Point(500, 560),
                 Size = new Size(90, 40),
-                DialogResult = DialogResult.OK,
                 Cursor = Cursors.Hand
             };
             _saveButton.FlatAppearance.BorderSize = 0;
@@ -505,8 +504,6 @@ namespace MonitorApp
             {
                 MessageBox.Show("Por favor ingrese un token válido.", "Token Requerido", 
                     MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                // The Save button's DialogResult is OK, so without resetting it to None here the
-                // form would close even though validation failed.
                 this.DialogResult = DialogResult.None;
                 return;
             }
@@ -523,6 +520,8 @@ namespace MonitorApp
             // empty.
             Token = token;
             BackendUrl = url;
+            // OK se fija solo cuando la validación pasa, así el diálogo sigue abierto tras un error
+            this.DialogResult = DialogResult.OK;
         }
 
         private void InitializeWebSocketTab(TabPage tab)
@@ -888,7 +887,7 @@ namespace MonitorApp
                     {
                         using (System.Net.WebClient client = new System.Net.WebClient())
                         {
-                            string xmlContent = client.DownloadString("https://updates.backend.example/version.xml");
+                            string xmlContent = client.DownloadString((System.Configuration.ConfigurationManager.AppSettings["UpdateBaseUrl"] ?? "https://updates.backend.example") + "/version.xml");
                             
                             // Parsear versión del XML
                             string versionStart = "<version>";
@@ -949,7 +948,7 @@ namespace MonitorApp
 
                     if (result == DialogResult.Yes)
                     {
-                        string downloadUrl = $"https://updates.backend.example/LorsaRel-{latestVersion}.zip";
+                        string downloadUrl = $"{System.Configuration.ConfigurationManager.AppSettings["UpdateBaseUrl"] ?? "https://updates.backend.example"}/LorsaRel-{latestVersion}.zip";
                         // The return value is not awaited or checked. What happens after this call
                         // depends entirely on the updater.
                         _autoUpdater.DownloadAndInstallUpdate(downloadUrl, latestVersion);

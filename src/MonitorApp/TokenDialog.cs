@@ -69,8 +69,7 @@ namespace MonitorApp
                 BackColor = Color.FromArgb(33, 150, 243),
                 FlatStyle = FlatStyle.Flat,
                 Location = new Point(400, 120),
-                Size = new Size(85, 35),
-                DialogResult = DialogResult.OK
+                Size = new Size(85, 35)
             };
             _okButton.FlatAppearance.BorderSize = 0;
             _okButton.Click += OkButton_Click;
@@ -111,6 +110,8 @@ namespace MonitorApp
             }
 
             this.Token = token;
+            // OK se fija solo con un token válido: con Mono, un botón con DialogResult cierra el diálogo antes de validar
+            this.DialogResult = DialogResult.OK;
         }
 
         protected override void OnShown(EventArgs e)

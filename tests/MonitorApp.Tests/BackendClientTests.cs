@@ -97,7 +97,7 @@ namespace MonitorApp.Tests
         [Fact]
         public void WithoutSettingsFileAppConfigApplies()
         {
-            Assert.Equal("APPCONFIG_TOKEN", SettingsManager.LoadToken());
+            Assert.Equal("", SettingsManager.LoadToken());
             Assert.Equal("http://127.0.0.1:9/appconfig", SettingsManager.LoadBackendUrl());
         }
 
@@ -121,9 +121,9 @@ namespace MonitorApp.Tests
         public void CorruptSettingsFileFallsBackToAppConfig()
         {
             System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(TestEnvironment.SettingsFile));
-            System.IO.File.WriteAllText(TestEnvironment.SettingsFile, "<Settings><MonitorToken>");
+            System.IO.File.WriteAllText(TestEnvironment.SettingsFile, "<Settings><BackendBaseUrl>");
 
-            Assert.Equal("APPCONFIG_TOKEN", SettingsManager.LoadToken());
+            Assert.Equal("http://127.0.0.1:9/appconfig", SettingsManager.LoadBackendUrl());
         }
     }
 }

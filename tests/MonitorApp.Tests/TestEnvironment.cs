@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -62,6 +63,52 @@ namespace MonitorApp.Tests
         }
     }
 
+    /// <summary>
+    /// Answers the dialogs a test opens: on each tick of a forms timer (which also runs inside
+    /// modal loops) every open form is handed to the handler, and the captions of the message
+    /// boxes shown are kept.
+    /// </summary>
+    public sealed class DialogRobot : IDisposable
+    {
+        private readonly System.Windows.Forms.Timer _timer = new System.Windows.Forms.Timer { Interval = 100 };
+        private bool _busy;
+        public List<string> MessageBoxes { get; } = new List<string>();
+        public DialogResult MessageBoxAnswer { get; set; } = DialogResult.OK;
+        public Action<Form> Handler { get; set; }
+
+        public DialogRobot()
+        {
+            _timer.Tick += (s, e) =>
+            {
+                Form last = null;
+                foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+                {
+                    if (!form.Visible || ReferenceEquals(form.Tag, this)) continue;
+                    if (form.GetType().Name == "MessageBoxForm")
+                    {
+                        form.Tag = this;
+                        MessageBoxes.Add(form.Text);
+                        form.DialogResult = MessageBoxAnswer;
+                    }
+                    else
+                    {
+                        last = form;
+                    }
+                }
+                // The newest form is the one in front. The handler runs outside Tick: a dialog it
+                // opens runs its own loop, in which this timer must keep ticking.
+                if (last != null && !_busy && Handler != null)
+                {
+                    _busy = true;
+                    last.BeginInvoke(new Action(() => { try { Handler(last); } finally { _busy = false; } }));
+                }
+            };
+            _timer.Start();
+        }
+
+        public void Dispose() => _timer.Dispose();
+    }
+
     /// <summary>A local HTTP server whose answer each test sets: status, body and delay.</summary>
     public sealed class TestServer : IDisposable
     {
@@ -71,13 +118,14 @@ namespace MonitorApp.Tests
         public string Body { get; set; } = "{}";
         public byte[] Bytes { get; set; }
         public int DelayMilliseconds { get; set; }
+        public Dictionary<string, byte[]> Files { get; } = new Dictionary<string, byte[]>();
         public List<string> Paths { get; } = new List<string>();
         public string LastBody { get; private set; }
         public string LastToken { get; private set; }
 
-        public TestServer()
+        public TestServer(int port = 0)
         {
-            BaseUrl = $"http://127.0.0.1:{TestEnvironment.FreePort()}";
+            BaseUrl = $"http://127.0.0.1:{(port > 0 ? port : TestEnvironment.FreePort())}";
             _listener.Prefixes.Add(BaseUrl + "/");
             _listener.Start();
             new Thread(Serve) { IsBackground = true }.Start();
@@ -95,8 +143,9 @@ namespace MonitorApp.Tests
                     LastToken = context.Request.Headers["X-Auth-Token"];
                     using (var reader = new StreamReader(context.Request.InputStream)) LastBody = reader.ReadToEnd();
                     if (DelayMilliseconds > 0) Thread.Sleep(DelayMilliseconds);
-                    byte[] bytes = Bytes ?? Encoding.UTF8.GetBytes(Body);
-                    context.Response.StatusCode = Status;
+                    bool isFile = Files.TryGetValue(context.Request.Url.AbsolutePath, out byte[] file);
+                    byte[] bytes = isFile ? file : Bytes ?? Encoding.UTF8.GetBytes(Body);
+                    context.Response.StatusCode = isFile ? 200 : Status;
                     context.Response.ContentLength64 = bytes.Length;
                     context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                     context.Response.Close();

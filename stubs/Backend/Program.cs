@@ -118,11 +118,11 @@ JsonObject CheckIn(string? template, string baseUrl)
     var now = DateTime.Now;
     lock (checkIns) checkIns.Add((name, now));
     var days = new JsonArray();
+    int daysInMonth = DateTime.DaysInMonth(now.Year, now.Month);
     lock (checkIns)
     {
-        foreach (int day in checkIns.Where(c => c.Member == name && c.When.Year == now.Year && c.When.Month == now.Month)
-                     .Select(c => c.When.Day).Distinct().OrderBy(d => d))
-            days.Add(day);
+        for (int day = 1; day <= daysInMonth; day++)
+            days.Add(checkIns.Any(c => c.Member == name && c.When.Year == now.Year && c.When.Month == now.Month && c.When.Day == day));
     }
 
     return new JsonObject
@@ -148,9 +148,9 @@ JsonObject CheckIn(string? template, string baseUrl)
             {
                 ["year"] = now.Year,
                 ["month"] = now.Month,
-                ["daysInMonth"] = DateTime.DaysInMonth(now.Year, now.Month),
+                ["daysInMonth"] = daysInMonth,
                 ["workoutDays"] = days,
-                ["totalWorkoutDays"] = days.Count
+                ["totalWorkoutDays"] = days.Count(d => (bool)d!)
             }
         }
     };

@@ -6,12 +6,13 @@ using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Dispatching;
 using System;
 using System.Drawing.Imaging;
+#if WINDOWS
 using Windows.Graphics.Imaging;
 using Windows.Storage.Streams;
 using Windows.Graphics.Printing;
 using Windows.UI.Xaml;
 using Microsoft.UI.Xaml.Media.Imaging;
-using LorsaRel.Data;
+#endif
 using Microsoft.Maui.Layouts;
 using Microsoft.Extensions.DependencyInjection;
 using System.Drawing.Drawing2D;

@@ -1,20 +1,24 @@
-using LorsaRel.Models;
 using LorsaRel.Services;
+#if WINDOWS
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Input;
+#endif
 using Svg.Skia;
 using SkiaSharp;
-using SkiaSharp.Views.Maui.Controls;
 using LorsaRel.Pages;
 
 using System.Diagnostics;
+#if WINDOWS
 using Windows.Media.Core;
 using Windows.Media.Playback;
 using Windows.Storage;
+#endif
 using System.Security.Cryptography;
 using System;
 using System.Threading; // For CancellationTokenSource
+#if WINDOWS
 using Microsoft.UI.Xaml.Media;
+#endif
 using System.Diagnostics.CodeAnalysis;
 
 namespace LorsaRel.Pages;
@@ -25,6 +29,7 @@ public partial class MainPage : ContentPage
     private static readonly Dictionary<string, byte[]> _imageCache = new();
     private static readonly object _imageCacheLock = new();
 
+#if WINDOWS
     private void OnWindowActivated(object sender, WindowActivatedEventArgs e)
     {
         // Activation can be raised off the UI thread, and navigation and layout calls must run on
@@ -73,54 +78,5 @@ public partial class MainPage : ContentPage
             args.Handled = true;
         }
     }
-
-    /// <summary>
-    /// Async void: callers cannot await it or see errors, so every failure is logged here instead.
-    /// </summary>
-    private async void PlaySound(string? soundPath)
-    {
-        if (string.IsNullOrEmpty(soundPath))
-        {
-            Logger.Warn("PlaySound called with null or empty path");
-            return;
-        }
-        
-        if (!File.Exists(soundPath))
-        {
-            Logger.Warn($"Sound file does not exist: {soundPath}");
-            return;
-        }
-        
-        try
-        {
-            Logger.Info($"Attempting to play sound: {soundPath}");
-            
-            // Load file from path
-            var storageFile = await StorageFile.GetFileFromPathAsync(soundPath);
-            var mediaSource = MediaSource.CreateFromStorageFile(storageFile);
-            
-            // Create media player
-            var mediaPlayer = new Windows.Media.Playback.MediaPlayer();
-            mediaPlayer.Source = mediaSource;
-            mediaPlayer.Volume = 1.0;
-            
-            // Dispose when done
-            mediaPlayer.MediaEnded += (sender, args) => mediaPlayer.Dispose();
-            mediaPlayer.MediaFailed += (sender, args) => 
-            {
-                Logger.Error($"MediaPlayer failed: {args.ErrorMessage}");
-                mediaPlayer.Dispose();
-            };
-            
-            // Play
-            mediaPlayer.Play();
-            
-            // Play returns before audio starts, so this logs the request, not audible playback.
-            Logger.Info($"Sound playing successfully: {soundPath}");
-        }
-        catch (Exception ex)
-        {
-            Logger.Error($"Exception in PlaySound: {ex.Message}. Path: {soundPath}. StackTrace: {ex.StackTrace}");
-        }
-    }
+#endif
 }

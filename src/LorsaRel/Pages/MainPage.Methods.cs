@@ -490,6 +490,15 @@ public partial class MainPage
     }
 
     /// <summary>
+    /// Default member image: opendoor_nouser.jpg beside the app if it exists, otherwise member.svg
+    /// </summary>
+    private static ImageSource? GetDefaultMemberImageSource()
+    {
+        var customImage = Path.Combine(AppContext.BaseDirectory, "opendoor_nouser.jpg");
+        return File.Exists(customImage) ? ImageSource.FromFile(customImage) : SvgImageLoader.LoadSvg("member.svg");
+    }
+
+    /// <summary>
     /// Sets the instruction text on the member stack when visible, otherwise on the icon text stack.
     /// </summary>
     private void SetInstructionText(string text, Color color)

@@ -220,6 +220,7 @@ public partial class MainPage : ContentPage
     protected override void OnHandlerChanged()
     {
         base.OnHandlerChanged(); 
+#if WINDOWS
         // Agregar manejador de teclado para abrir settings con F5
         try
         {
@@ -289,6 +290,7 @@ public partial class MainPage : ContentPage
         {
             Logger.Error($"Error setting up keyboard handler: {ex.Message}");
         }
+#endif
     }
 
     private void ShowSettingsDialog()
@@ -303,6 +305,7 @@ public partial class MainPage : ContentPage
             MinimumHeight = 500
         };
         
+#if WINDOWS
         // Centrar la ventana respecto a la ventana principal
         var parentWindow = this.GetParentWindow()?.Handler?.PlatformView as Microsoft.UI.Xaml.Window;
         if (parentWindow != null)
@@ -314,6 +317,7 @@ public partial class MainPage : ContentPage
             window.X = bounds.X + (bounds.Width - 700) / 2;
             window.Y = bounds.Y + (bounds.Height - 650) / 2;
         }
+#endif
         
         // This is a separate top-level window, not a modal. The ModalStack checks on window
         // activation and on capture never close it, and each F5 opens another one.

@@ -5,20 +5,22 @@ using System.IO;
 using System.Diagnostics;
 using System.Threading.Tasks;
 using Microsoft.Maui.Dispatching;
+using Microsoft.Extensions.Configuration;
 
 namespace LorsaRel.Services
 {
     public class AutoUpdater
     {
-        private const string UPDATE_URL = "https://updater.example/version.xml";
+        private readonly string UPDATE_URL;
         private string _currentVersion;
         private IDispatcherTimer _checkTimer;
 
         public event EventHandler<UpdateAvailableEventArgs> UpdateAvailable;
 
-        public AutoUpdater(string currentVersion)
+        public AutoUpdater(string currentVersion, IConfiguration configuration = null)
         {
             _currentVersion = currentVersion;
+            UPDATE_URL = (configuration?["AppSettings:UpdateBaseUrl"] ?? "https://updater.example") + "/version.xml";
         }
 
         public void StartPeriodicCheck(int intervalMinutes = 60)

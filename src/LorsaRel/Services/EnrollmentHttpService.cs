@@ -27,7 +27,7 @@ namespace LorsaRel.Services
     public class EnrollmentHttpService : IDisposable
     {
         /// <summary>Segundos sin consultas de estado tras los que se abandona el enrolamiento</summary>
-        public const int StatusTimeoutSeconds = 10;
+        public const int StatusTimeoutSeconds = 5;
         public const int TotalSteps = 3;
 
         private TcpListener? _listener;

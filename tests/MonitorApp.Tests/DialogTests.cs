@@ -94,15 +94,15 @@ namespace MonitorApp.Tests
                 {
                     robot.Handler = f =>
                     {
-                    if (!(f is TestScanDialog test)) return;
-                    var preview = TestEnvironment.Field<PictureBox>(test, "_previewImage");
-                    if (preview.Image == null)
-                    {
-                        if (!File.Exists(Path.Combine(folder, "t.pgm"))) TestReader.Scan(folder, "t.pgm", 24, 16, seed: 3);
-                        return;
-                    }
-                    previewShown = preview.Image.Width == 24 && !scanner.ProcessCheckIns;
-                    test.Close();
+                        if (!(f is TestScanDialog test)) return;
+                        var preview = TestEnvironment.Field<PictureBox>(test, "_previewImage");
+                        if (preview.Image == null)
+                        {
+                            if (!File.Exists(Path.Combine(folder, "t.pgm"))) TestReader.Scan(folder, "t.pgm", 24, 16, seed: 3);
+                            return;
+                        }
+                        previewShown = preview.Image.Width == 24 && !scanner.ProcessCheckIns;
+                        test.Close();
                     };
                     TestEnvironment.Field<Button>(dialog, "_testButton").PerformClick();
                 }

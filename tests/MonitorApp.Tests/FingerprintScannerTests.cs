@@ -38,6 +38,13 @@ namespace MonitorApp.Tests
 
                 Directory.Delete(folder, true);
                 Assert.True(TestReader.WaitUntil(() => !scanner.IsInitialized));
+
+                // Plugged back in: the scanner reconnects and captures again.
+                Directory.CreateDirectory(folder);
+                Assert.True(TestReader.WaitUntil(() => scanner.IsInitialized && scanner.IsScanning));
+                TestReader.Scan(folder, "again.pgm", 20, 20, seed: 8);
+                Assert.True(TestReader.WaitUntil(() => count == 2));
+                Directory.Delete(folder, true);
             }
         }
     }

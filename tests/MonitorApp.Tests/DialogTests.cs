@@ -26,6 +26,8 @@ namespace MonitorApp.Tests
                 {
                     Assert.Equal(new[] { "Token Requerido" }, robot.MessageBoxes);
                     Assert.Equal("TOKEN_M1", SettingsManager.LoadToken());
+                    // Shown, so that closing runs OnFormClosing and disposes the form's scanner.
+                    form.Show();
                     form.Close();
                 }
             }

@@ -18,7 +18,7 @@ namespace DPUruNet
     {
         public enum ResultCode { DP_SUCCESS, DP_FAILURE, DP_DEVICE_BUSY, DP_DEVICE_FAILURE, DP_INVALID_DEVICE }
 
-        public enum CapturePriority { DP_PRIORITY_COOPERATIVE, DP_PRIORITY_EXCLUSIVE }
+        public enum CapturePriority { DP_PRIORITY_EXCLUSIVE }
 
         public enum CaptureProcessing { DP_IMG_PROC_DEFAULT }
 
@@ -119,7 +119,7 @@ namespace DPUruNet
         public Fid Data { get; set; }
     }
 
-    public class ReaderCollection : IEnumerable<Reader>, IDisposable
+    public class ReaderCollection : IEnumerable<Reader>
     {
         private readonly List<Reader> _readers = new List<Reader>();
 
@@ -140,11 +140,6 @@ namespace DPUruNet
         public IEnumerator<Reader> GetEnumerator() => _readers.GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-
-        public void Dispose()
-        {
-            foreach (var reader in _readers) reader.Dispose();
-        }
     }
 
     public class Reader : IDisposable

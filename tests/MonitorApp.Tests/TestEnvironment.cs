@@ -116,7 +116,6 @@ namespace MonitorApp.Tests
         public string BaseUrl { get; }
         public int Status { get; set; } = 200;
         public string Body { get; set; } = "{}";
-        public byte[] Bytes { get; set; }
         public int DelayMilliseconds { get; set; }
         public Dictionary<string, byte[]> Files { get; } = new Dictionary<string, byte[]>();
         public List<string> Paths { get; } = new List<string>();
@@ -144,7 +143,7 @@ namespace MonitorApp.Tests
                     using (var reader = new StreamReader(context.Request.InputStream)) LastBody = reader.ReadToEnd();
                     if (DelayMilliseconds > 0) Thread.Sleep(DelayMilliseconds);
                     bool isFile = Files.TryGetValue(context.Request.Url.AbsolutePath, out byte[] file);
-                    byte[] bytes = isFile ? file : Bytes ?? Encoding.UTF8.GetBytes(Body);
+                    byte[] bytes = isFile ? file : Encoding.UTF8.GetBytes(Body);
                     context.Response.StatusCode = isFile ? 200 : Status;
                     context.Response.ContentLength64 = bytes.Length;
                     context.Response.OutputStream.Write(bytes, 0, bytes.Length);

@@ -57,7 +57,9 @@ public class EnrollmentHttpServiceTests : IDisposable
         Capture(2);
         Capture(3);
 
-        Assert.False(_service.IsEnrollmentActive());
+        // Until the checkmark resets it, the enrollment stays active and a fourth capture has no step.
+        Assert.True(_service.IsEnrollmentActive());
+        Assert.Equal(4, _service.GetNextStepIndex());
         status = Status();
         Assert.Equal("completed", status.GetProperty("state").GetString());
         var steps = status.GetProperty("steps").EnumerateArray().ToList();
@@ -67,6 +69,7 @@ public class EnrollmentHttpServiceTests : IDisposable
 
         _service.ResetToIdle();
         Assert.Equal("idle", Status().GetProperty("state").GetString());
+        Assert.False(_service.IsEnrollmentActive());
 
         // A new enrollment clears the earlier captures.
         StartEnrollment("{\"type\":\"new\",\"memberFullName\":\"Luis\"}");

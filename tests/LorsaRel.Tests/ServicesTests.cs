@@ -107,7 +107,7 @@ public class FingerprintScannerTests
         var captures = new List<FingerprintCapturedEventArgs>();
         using var scanner = new FingerprintScanner();
         scanner.OnFingerprintCaptured += (s, e) => { lock (captures) captures.Add(e); };
-        Assert.True(TestEnvironment.WaitUntil(() => scanner.IsInitialized && scanner.IsScanning));
+        Assert.True(TestEnvironment.WaitUntil(() => scanner.IsInitialized));
         Assert.StartsWith("Folder reader", scanner.ReaderName);
 
         TestReader.Scan(folder, "finger.pgm", 40, 30, seed: 7);
@@ -151,6 +151,15 @@ public class AutoUpdaterTests
         found = null;
         new AutoUpdater("1.0.10.0", configuration).CheckForUpdates();
         Assert.False(TestEnvironment.WaitUntil(() => found != null, 1000));
+
+        // The check on the Settings window asks the same server.
+        if (Microsoft.Maui.Controls.Application.Current == null)
+            MauiProgram.CreateMauiApp().Services.GetRequiredService<IApplication>();
+        var page = new SettingsPage(new SettingsManager(), autoUpdater: updater);
+        // Off xUnit's context, which would wait for the alert that no platform shows here.
+        SynchronizationContext.SetSynchronizationContext(null);
+        TestEnvironment.Call(page, "OnUpdateCheckButtonClicked", null, EventArgs.Empty);
+        Assert.True(TestEnvironment.WaitUntil(() => TestEnvironment.Field<Microsoft.Maui.Controls.Label>(page, "UpdateLatestVersionLabel").Text == "v1.0.10.0"));
     }
 }
 

@@ -37,8 +37,8 @@ public static class TestEnvironment
     public static T Field<T>(object owner, string name) =>
         (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner)!;
 
-    public static void Call(object owner, string name) =>
-        owner.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(owner, null);
+    public static void Call(object owner, string name, params object?[] arguments) =>
+        owner.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(owner, arguments);
 
     public static int FreePort()
     {

@@ -129,6 +129,7 @@ public partial class MainPage : ContentPage
     private async void ShowTokenDialog()
     {
         var tokenPage = new TokenPage(_settingsManager.LoadToken(), _settingsManager);
+        tokenPage.Disappearing += (s, e) => _backendClient.UpdateToken(_settingsManager.LoadToken());
         await Navigation.PushModalAsync(tokenPage);
     }
 
@@ -304,6 +305,7 @@ public partial class MainPage : ContentPage
             MinimumWidth = 600,
             MinimumHeight = 500
         };
+        window.Destroying += (s, e) => _backendClient.UpdateToken(_settingsManager.LoadToken());
         
 #if WINDOWS
         // Centrar la ventana respecto a la ventana principal

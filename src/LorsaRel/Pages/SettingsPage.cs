@@ -353,6 +353,7 @@ namespace LorsaRel.Pages
             // shown when the download, the tag search or the version parse fails, so a server
             // version string equal to "Error" would be indistinguishable from a failure.
             string latestVersion = "Error";
+            string updateBaseUrl = _autoUpdater.UpdateBaseUrl ?? "https://updates.example";
 
             try
             {
@@ -366,7 +367,7 @@ namespace LorsaRel.Pages
                             // Blocking on .Result is acceptable here only because this runs inside
                             // Task.Run on a pool thread, not on the UI thread. The 10-second
                             // timeout caps how long the button stays disabled.
-                            string versionXml = client.GetStringAsync("https://updates.example/version.xml").Result;
+                            string versionXml = client.GetStringAsync($"{updateBaseUrl}/version.xml").Result;
 
                             string versionTag = "<version>";
                             string closeTag = "</version>";
@@ -437,7 +438,7 @@ namespace LorsaRel.Pages
                     {
                         // The archive name is built from the same version text read from the
                         // server, so the two must match exactly.
-                        string downloadUrl = $"https://updates.example/LorsaRel-{latestVersion}.zip";
+                        string downloadUrl = $"{updateBaseUrl}/LorsaRel-{latestVersion}.zip";
                         _autoUpdater.DownloadAndInstallUpdate(downloadUrl, latestVersion);
                     }
                 }

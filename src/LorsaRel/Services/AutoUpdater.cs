@@ -15,12 +15,16 @@ namespace LorsaRel.Services
         private string _currentVersion;
         private IDispatcherTimer _checkTimer;
 
+        /// <summary>AppSettings:UpdateBaseUrl, or null when it is not set</summary>
+        public string UpdateBaseUrl { get; }
+
         public event EventHandler<UpdateAvailableEventArgs> UpdateAvailable;
 
         public AutoUpdater(string currentVersion, IConfiguration configuration = null)
         {
             _currentVersion = currentVersion;
-            UPDATE_URL = (configuration?["AppSettings:UpdateBaseUrl"] ?? "https://updater.example") + "/version.xml";
+            UpdateBaseUrl = configuration?["AppSettings:UpdateBaseUrl"];
+            UPDATE_URL = (UpdateBaseUrl ?? "https://updater.example") + "/version.xml";
         }
 
         public void StartPeriodicCheck(int intervalMinutes = 60)

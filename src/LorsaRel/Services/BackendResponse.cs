@@ -9,7 +9,6 @@ namespace LorsaRel.Services
     {
         public bool Success { get; set; }
         public string? Message { get; set; }
-        public string? Result { get; set; }
         public object? Data { get; set; }
         public bool AccessGranted { get; set; }
         public string? MemberName { get; set; }

@@ -93,9 +93,10 @@ namespace LorsaRel.Services
 
         public void Dispose() => Stop();
 
+        /// <summary>Activo mientras se captura y tras completarse, hasta ResetToIdle</summary>
         public bool IsEnrollmentActive()
         {
-            lock (_lock) return _state == EnrollmentState.Capturing;
+            lock (_lock) return _state != EnrollmentState.Idle;
         }
 
         /// <summary>Paso que toma la próxima huella (1 a 3)</summary>

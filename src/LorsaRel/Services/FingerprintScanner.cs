@@ -23,7 +23,6 @@ namespace LorsaRel.Services
         public event EventHandler<string>? OnError;
 
         public bool IsInitialized { get; private set; }
-        public bool IsScanning { get; private set; }
         public bool ProcessCheckIns { get; set; } = true;
 
         public string ReaderName => _currentReader?.Description.Name ?? "Ninguno";
@@ -73,9 +72,9 @@ namespace LorsaRel.Services
                         _currentReader = device;
                         IsInitialized = true;
                         _currentReader.On_Captured += OnCaptured;
-                        IsScanning = _currentReader.CaptureAsync(Constants.Formats.Fid.ANSI,
+                        _currentReader.CaptureAsync(Constants.Formats.Fid.ANSI,
                             Constants.CaptureProcessing.DP_IMG_PROC_DEFAULT,
-                            _currentReader.Capabilities.Resolutions[0]) == Constants.ResultCode.DP_SUCCESS;
+                            _currentReader.Capabilities.Resolutions[0]);
                         OnStatusChanged?.Invoke(this, "Lector conectado: " + ReaderName);
                     }
                 }
@@ -107,7 +106,6 @@ namespace LorsaRel.Services
         {
             bool wasInitialized = IsInitialized;
             IsInitialized = false;
-            IsScanning = false;
             if (_currentReader != null)
             {
                 try

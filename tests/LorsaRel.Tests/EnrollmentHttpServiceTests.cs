@@ -115,5 +115,10 @@ public class EnrollmentHttpServiceTests : IDisposable
 
         Assert.Equal(HttpStatusCode.NotFound, _http.GetAsync("/other").Result.StatusCode);
         Assert.Equal(0, _started);
+
+        // Other hosts of the network don't reach the service.
+        foreach (var address in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces().SelectMany(n => n.GetIPProperties().UnicastAddresses).Select(a => a.Address)
+                     .Where(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && !IPAddress.IsLoopback(a)))
+            Assert.Throws<System.Net.Sockets.SocketException>(() => new System.Net.Sockets.TcpClient().Connect(address, _service.Port));
     }
 }

@@ -39,6 +39,9 @@ public class BackendClientTests : IDisposable
         Assert.Equal("TOKEN_L2", _server.LastToken);
         var sent = JsonDocument.Parse(_server.LastBody!).RootElement;
         Assert.Equal("VEVNUA==", sent.GetProperty("template").GetString());
+        Assert.Equal(80, sent.GetProperty("quality").GetInt32());
+        // The log holds no fingerprint data.
+        Assert.DoesNotContain("VEVNUA==", File.ReadAllText(Path.Combine(TestEnvironment.ConfigFolder, "LorsaRel", "lorsarel.log")));
     }
 
     [Fact]
@@ -143,10 +146,15 @@ public class AutoUpdaterTests
         server.Body = "<update><version>1.0.10.0</version><url>http://u/LorsaRel-1.0.10.0.zip</url></update>";
         var updater = new AutoUpdater("1.0.9.0", configuration);
         updater.UpdateAvailable += (s, e) => found = e;
+        // A package outside the update server is not offered.
+        updater.CheckForUpdates();
+        Assert.False(TestEnvironment.WaitUntil(() => found != null, 1000));
+        Assert.Equal("/version.xml", server.LastPath);
+
+        server.Body = $"<update><version>1.0.10.0</version><url>{server.BaseUrl}/LorsaRel-1.0.10.0.zip</url></update>";
         updater.CheckForUpdates();
         Assert.True(TestEnvironment.WaitUntil(() => found != null));
-        Assert.Equal(("1.0.10.0", "http://u/LorsaRel-1.0.10.0.zip"), (found!.NewVersion, found.DownloadUrl));
-        Assert.Equal("/version.xml", server.LastPath);
+        Assert.Equal(("1.0.10.0", server.BaseUrl + "/LorsaRel-1.0.10.0.zip"), (found!.NewVersion, found.DownloadUrl));
 
         found = null;
         new AutoUpdater("1.0.10.0", configuration).CheckForUpdates();
@@ -191,5 +199,32 @@ public class SummaryPageTests
         var grid = TestEnvironment.Field<Microsoft.Maui.Controls.Grid>(page, "CalendarGrid");
         Assert.Equal(5, grid.RowDefinitions.Count);
         Assert.Equal(28, grid.Children.Count);
+
+        // With no allowance bucket the membership type is shown, and the dates stay.
+        page = new SummaryPage(JsonSerializer.Deserialize<BackendResponse>(json.Replace("{\"limitType\":\"unlimited\"}", "null"), new JsonSerializerOptions { PropertyNameCaseInsensitive = true })!);
+        TestEnvironment.Call(page, "LoadAccessInfo");
+        Assert.Equal(("Full Acceso (Mensual)", "10 días restantes"), (Text("AccessTypeLabel"), Text("DaysRemainingLabel")));
+    }
+}
+
+public class TestScanPageTests
+{
+    [Fact]
+    public void CheckInsStayPausedUntilTheTestPageCloses()
+    {
+        if (Microsoft.Maui.Controls.Application.Current == null)
+            MauiProgram.CreateMauiApp().Services.GetRequiredService<IApplication>();
+        Environment.SetEnvironmentVariable("DPURUNET_READER_DIR", null);
+        using var scanner = new FingerprintScanner();
+        var page = new SettingsPage(new SettingsManager(), scanner);
+        _ = new Microsoft.Maui.Controls.Window(page) { Parent = Microsoft.Maui.Controls.Application.Current };
+
+        TestEnvironment.Call(page, "OnTestButtonClicked", null, EventArgs.Empty);
+        var testPage = Assert.IsType<TestScanPage>(Assert.Single(page.Navigation.ModalStack));
+        testPage.SendAppearing();
+        Assert.False(scanner.ProcessCheckIns);
+
+        testPage.SendDisappearing();
+        Assert.True(scanner.ProcessCheckIns);
     }
 }

@@ -237,9 +237,9 @@ public partial class MainPage : ContentPage
                     {
                         try
                         {
-                            if (Navigation.ModalStack.Count > 0)
+                            if (Navigation.ModalStack.Count > 0 && Navigation.ModalStack[^1] is not TokenPage)
                             {
-                                // Modal abierto: cerrarlo y ir a Idle
+                                // Modal abierto (salvo el de token, que espera al usuario): cerrarlo y ir a Idle
                                 Navigation.PopModalAsync();
                                 ResetToIdleState();
                             }
@@ -531,8 +531,8 @@ public partial class MainPage : ContentPage
         // Limpiar UI y mostrar "Identificando" inmediatamente
         await MainThread.InvokeOnMainThreadAsync(async () =>
         {
-            // Cerrar cualquier modal abierto (por ejemplo, settings)
-            if (Navigation.ModalStack.Count > 0)
+            // Cerrar cualquier modal abierto, salvo el de token (settings es otra ventana)
+            if (Navigation.ModalStack.Count > 0 && Navigation.ModalStack[^1] is not TokenPage)
             {
                 // The modal is awaited so the panels below change only after it has closed.
                 await Navigation.PopModalAsync();

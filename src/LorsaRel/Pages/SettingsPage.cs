@@ -50,7 +50,7 @@ namespace LorsaRel.Pages
             {
                 // The scanner may raise this event off the UI thread, so the refresh is marshalled
                 // to the main thread before any labels are touched.
-                _scanner.OnStatusChanged += (s, status) => MainThread.BeginInvokeOnMainThread(UpdateReaderStatus);
+                _scanner.OnStatusChanged += Scanner_OnStatusChanged;
             }
 
             // Setup tab clicks
@@ -67,6 +67,8 @@ namespace LorsaRel.Pages
             StartReaderUpdateTimer();
             StartEnrollmentUpdateTimer();
         }
+
+        private void Scanner_OnStatusChanged(object sender, string status) => MainThread.BeginInvokeOnMainThread(UpdateReaderStatus);
 
         private void SetupTabHeaders()
         {
@@ -271,11 +273,12 @@ namespace LorsaRel.Pages
                 var testScanPage = new TestScanPage(_scanner);
                 await Navigation.PushModalAsync(testScanPage);
             }
-            finally
+            catch
             {
-                // ProcessCheckIns is restored in finally, so check-ins resume even if building or
-                // pushing the test page throws.
+                // The test page resumes check-ins when it closes; they are restored here only if
+                // building or pushing it throws.
                 _scanner.ProcessCheckIns = true;
+                throw;
             }
         }
 
@@ -466,16 +469,33 @@ namespace LorsaRel.Pages
             }
         }
 
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            // Back from the test page: the timers and the status handler released on disappearing
+            // start again.
+            if (_scanner != null)
+            {
+                _scanner.OnStatusChanged -= Scanner_OnStatusChanged;
+                _scanner.OnStatusChanged += Scanner_OnStatusChanged;
+            }
+            if (_readerUpdateTimer == null) StartReaderUpdateTimer();
+            if (_enrollmentUpdateTimer == null) StartEnrollmentUpdateTimer();
+        }
+
         protected override void OnDisappearing()
         {
             base.OnDisappearing();
-            // The timers are created only in the constructor, so once they are disposed here
-            // nothing starts them again on this instance. The null checks cover a page that
-            // disappears before construction has finished.
+            // The timers and the status handler are released here and started again in
+            // OnAppearing. The null checks cover a page that disappears before construction has
+            // finished.
+            if (_scanner != null) _scanner.OnStatusChanged -= Scanner_OnStatusChanged;
             _readerUpdateTimer?.Stop();
             _readerUpdateTimer?.Dispose();
+            _readerUpdateTimer = null;
             _enrollmentUpdateTimer?.Stop();
             _enrollmentUpdateTimer?.Dispose();
+            _enrollmentUpdateTimer = null;
         }
     }
 }

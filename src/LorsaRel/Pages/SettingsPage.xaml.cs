@@ -333,8 +333,7 @@ public partial class SettingsPage : ContentPage
     private static Color GetResourceColor(string key) => (Color)Application.Current!.Resources[key];
 
     /// <summary>
-    /// Headers start with no stroke. TabTap also sets StrokeThickness to 0, so selection is shown
-    /// only by background and text color.
+    /// Headers have no stroke, so SwitchTab shows the selection only by background and text color.
     /// </summary>
     private static Border CreateTabHeader(Label label, string backgroundKey) => new Border
     {

@@ -327,7 +327,7 @@ public partial class SummaryPage : ContentPage
 
                     if (checkIn.HasValue)
                     {
-                        if (checkIn.Value.TryGetProperty("membershipInstance", out var membershipInstance))
+                        if (checkIn.Value.TryGetProperty("membershipInstance", out var membershipInstance) && membershipInstance.ValueKind == JsonValueKind.Object)
                         {
                             membershipToUse = membershipInstance;
                             found = true;
@@ -345,6 +345,7 @@ public partial class SummaryPage : ContentPage
                     {
                         // Tipo de acceso (allowanceBucket.limitType del check-in)
                         if (checkIn.Value.TryGetProperty("allowanceBucket", out var allowanceBucket) &&
+                            allowanceBucket.ValueKind == JsonValueKind.Object &&
                             allowanceBucket.TryGetProperty("limitType", out var limitType))
                         {
                             var accessType = limitType.GetString();

@@ -69,6 +69,13 @@ namespace LorsaRel.Services
                         Logger.Warn("Invalid update XML format");
                         return;
                     }
+
+                    // Only a package on the update server itself is offered
+                    if (!url.StartsWith(UPDATE_URL.Substring(0, UPDATE_URL.LastIndexOf('/') + 1), StringComparison.OrdinalIgnoreCase))
+                    {
+                        Logger.Warn($"Update URL outside the update server ignored: {url}");
+                        return;
+                    }
                     
                     Logger.Info($"Current version: {_currentVersion}, Latest version: {version}");
                     

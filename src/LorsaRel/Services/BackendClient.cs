@@ -50,7 +50,7 @@ namespace LorsaRel.Services
                 AutomaticDecompression = System.Net.DecompressionMethods.GZip | 
                                        System.Net.DecompressionMethods.Deflate
             };
-            _httpClient = new System.Net.Http.HttpClient(handler, disposeHandler: false)
+            _httpClient = new System.Net.Http.HttpClient(handler, disposeHandler: true)
             {
                 Timeout = TimeSpan.FromSeconds(_timeoutSeconds)
             };
@@ -96,7 +96,7 @@ namespace LorsaRel.Services
                 {
                     image = trimmedImageData,
                     template = templateData?.Trim(),
-                    quality = 20
+                    quality
                 };
 
                 // Measure JSON serialization time
@@ -111,7 +111,7 @@ namespace LorsaRel.Services
                 {
                     image = $"[BASE64_DATA_LENGTH={trimmedImageData.Length}]",
                     template = templateData != null ? $"[TEMPLATE_LENGTH={templateData.Trim().Length}]" : null,
-                    quality = 20
+                    quality
                 };
                 var requestJsonForLog = JsonSerializer.Serialize(requestForLog);
                 
@@ -126,7 +126,7 @@ namespace LorsaRel.Services
                 
                 // Create request message with HTTP/2 preference for faster multiplexing
                 // HTTP/1.1 fallback for compatibility
-                var request_message = new System.Net.Http.HttpRequestMessage(
+                using var request_message = new System.Net.Http.HttpRequestMessage(
                     System.Net.Http.HttpMethod.Post, 
                     _backendUrl)
                 {
@@ -151,8 +151,8 @@ namespace LorsaRel.Services
                 
                 Logger.Info($"REQUEST POST {_backendUrl} - Request body (without PNG data): {requestJsonForLog}");
                 Logger.Info($"REQUEST SIZE: JSON payload size: {json.Length} bytes ({json.Length / 1024.0:F2} KB)");
-                // Log full JSON body for Postman import
-                Logger.Info($"COMPLETE REQUEST BODY (for Postman): {json}");
+                // Log request body for Postman import, without the biometric data
+                Logger.Info($"COMPLETE REQUEST BODY (for Postman): {requestJsonForLog}");
 
                 // Measure from SendAsync start to response headers
                 var sendAsyncStart = DateTime.UtcNow;
@@ -160,7 +160,7 @@ namespace LorsaRel.Services
                 
                 // Use ResponseHeadersRead for faster header reception
                 var requestTime = DateTime.UtcNow;
-                var response = await _httpClient.SendAsync(request_message, System.Net.Http.HttpCompletionOption.ResponseHeadersRead);
+                using var response = await _httpClient.SendAsync(request_message, System.Net.Http.HttpCompletionOption.ResponseHeadersRead);
                 
                 // Measure to response headers (this includes upload time)
                 var responseHeadersReceived = DateTime.UtcNow;

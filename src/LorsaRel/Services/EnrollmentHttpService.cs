@@ -56,7 +56,7 @@ namespace LorsaRel.Services
         {
             try
             {
-                _listener = new TcpListener(IPAddress.Any, _port);
+                _listener = new TcpListener(IPAddress.Loopback, _port);
                 _listener.Start();
                 _isRunning = true;
 

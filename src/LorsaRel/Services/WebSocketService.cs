@@ -59,7 +59,7 @@ namespace LorsaRel.Services
         {
             try
             {
-                _listener = new TcpListener(IPAddress.Any, _port);
+                _listener = new TcpListener(IPAddress.Loopback, _port);
                 _listener.Start();
                 _isRunning = true;
                 
@@ -251,7 +251,8 @@ namespace LorsaRel.Services
                 {
                     lock (_clientsLock)
                     {
-                        if (_clients.ContainsKey(userId))
+                        // Una reconexión con el mismo userId ya ocupa la entrada: solo se quita la propia
+                        if (_clients.TryGetValue(userId, out var registered) && registered.TcpClient == tcpClient)
                         {
                             _clients.Remove(userId);
                             Logger.Info($"Client disconnected: {userId} (Remaining: {_clients.Count})");
@@ -410,7 +411,8 @@ namespace LorsaRel.Services
             byte[] msgBytes = Encoding.UTF8.GetBytes(message);
             byte[] frame = CreateWebSocketFrame(msgBytes);
             
-            client.Stream.Write(frame, 0, frame.Length);
+            lock (client)
+                client.Stream.Write(frame, 0, frame.Length);
         }
 
         /// <summary>
@@ -421,7 +423,8 @@ namespace LorsaRel.Services
             try
             {
                 byte[] pingFrame = new byte[] { 0x89, 0x00 }; // PING frame
-                client.Stream.Write(pingFrame, 0, pingFrame.Length);
+                lock (client)
+                    client.Stream.Write(pingFrame, 0, pingFrame.Length);
             }
             catch { }
         }
@@ -529,11 +532,13 @@ namespace LorsaRel.Services
                 _isRegisteringFingerprints = true;
                 _registeringTimer?.Stop();
                 _registeringTimer?.Dispose();
-                _registeringTimer = new System.Timers.Timer(2000) { AutoReset = false };
+                var timer = _registeringTimer = new System.Timers.Timer(2000) { AutoReset = false };
                 _registeringTimer.Elapsed += (_, _) =>
                 {
                     lock (_registeringLock)
                     {
+                        // Un heartbeat posterior ya creó otro temporizador
+                        if (_registeringTimer != timer) return;
                         _isRegisteringFingerprints = false;
                         _registeringTimer?.Dispose();
                         _registeringTimer = null;

@@ -61,6 +61,13 @@ namespace MonitorApp
                         return;
                     }
 
+                    // Only a package on the update server itself is offered
+                    if (!downloadUrl.StartsWith(UPDATE_URL.Substring(0, UPDATE_URL.LastIndexOf('/') + 1), StringComparison.OrdinalIgnoreCase))
+                    {
+                        Logger.Warn($"Update URL outside the update server ignored: {downloadUrl}");
+                        return;
+                    }
+
                     Logger.Info($"Current version: {_currentVersion}, Latest version: {newVersion}");
 
                     if (IsNewerVersion(newVersion, _currentVersion))

@@ -100,6 +100,9 @@ namespace MonitorApp
             {
                 lock (_lock)
                 {
+                    // Dispose may have run while this tick waited for the lock
+                    if (_isDisposing) return;
+
                     // 1. Refresh list
                     readers = ReaderCollection.GetReaders();
 
@@ -159,9 +162,8 @@ namespace MonitorApp
 
                         if (device != null)
                         {
-                            // This is assigned before Open succeeds. If Open fails, the field
-                            // still points at an unopened reader while IsInitialized stays false,
-                            // and the next tick overwrites it.
+                            // This is assigned before Open succeeds. If Open fails, the field is
+                            // cleared again so the finally below disposes the unopened reader.
                             _currentReader = device;
                             var result = _currentReader.Open(Constants.CapturePriority.DP_PRIORITY_EXCLUSIVE);
                             if (result == Constants.ResultCode.DP_SUCCESS)
@@ -182,6 +184,10 @@ namespace MonitorApp
                                     IsInitialized = false;
                                     _currentReader = null;
                                 }
+                            }
+                            else
+                            {
+                                _currentReader = null;
                             }
                         }
                     }
@@ -230,6 +236,8 @@ namespace MonitorApp
                     // The handler is detached so a later StartCapture on a new reader does not
                     // leave this one raising captures.
                     _currentReader.On_Captured -= OnCaptured;
+                    // Releases the exclusive open so the device can be opened again
+                    _currentReader.Dispose();
                 }
                 catch { }
                 _currentReader = null;
@@ -255,8 +263,16 @@ namespace MonitorApp
                 {
                     IsScanning = true;
                 }
+                else
+                {
+                    // Not capturing: dropped so the next tick connects again
+                    HandleDisconnection();
+                }
             }
-            catch { }
+            catch
+            {
+                HandleDisconnection();
+            }
         }
 
         private void RestartCapture()
@@ -370,11 +386,18 @@ namespace MonitorApp
                 // Handlers run synchronously on the SDK callback thread. The bitmap is disposed
                 // only after they return, so handlers must not keep it; they get only Base64
                 // strings.
-                OnFingerprintCaptured?.Invoke(this, eventArgs);
-                bitmap.Dispose();
+                try
+                {
+                    OnFingerprintCaptured?.Invoke(this, eventArgs);
+                }
+                finally
+                {
+                    bitmap.Dispose();
+                }
             }
-            catch
+            catch (Exception ex)
             {
+                Logger.Error($"Error processing capture: {ex.Message}");
             }
         }
 

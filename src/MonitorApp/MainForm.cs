@@ -88,7 +88,7 @@ namespace MonitorApp
             _deniedSoundPath = Path.Combine(soundsFolder, "denied.mp3");
             
             // The token prompt runs before the scanner and timers are set up. Construction carries
-            // on after the dialog returns either way.
+            // on only once a token is saved.
             if (string.IsNullOrEmpty(SettingsManager.LoadToken()))
             {
                 ShowTokenDialog();
@@ -168,7 +168,8 @@ namespace MonitorApp
                 {
                     MessageBox.Show("Se requiere un token de monitor para continuar.", 
                         "Token Requerido", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                    Application.Exit();
+                    // The message loop has not started yet, so Application.Exit would not stop it
+                    Environment.Exit(0);
                 }
             }
         }
@@ -786,9 +787,9 @@ namespace MonitorApp
                 });
             };
 
-            // Device initialization runs off the UI thread so the form can appear first. Every UI
-            // change from it goes through Invoke.
-            Task.Run(() =>
+            // Device initialization runs off the UI thread once the form has its handle (Load), so the
+            // form can appear first. Every UI change from it goes through Invoke.
+            this.Load += (s, e) => Task.Run(() =>
             {
                 if (_scanner.Initialize())
                 {
@@ -895,16 +896,20 @@ namespace MonitorApp
             // Cancel previous reset timer
             _resetCts?.Cancel();
 
-            // Hide member image and result panel immediately
-            _memberBitmap?.Dispose();
-            _memberBitmap = null;
-            _memberImage.Visible = false;
-            _memberFrame.Visible = false;
-            _resultPanel.Visible = false;
-            _resultLabel.Text = "";
-            _reasonLabel.Text = "";
-            _isRedIcon = false;
-            _iconPanel.Invalidate();
+            // Hide member image and result panel immediately, on the UI thread, where the frame
+            // paints the member bitmap
+            this.Invoke(new Action(() =>
+            {
+                _memberBitmap?.Dispose();
+                _memberBitmap = null;
+                _memberImage.Visible = false;
+                _memberFrame.Visible = false;
+                _resultPanel.Visible = false;
+                _resultLabel.Text = "";
+                _reasonLabel.Text = "";
+                _isRedIcon = false;
+                _iconPanel.Invalidate();
+            }));
 
             // The handler is async void and its events can arrive on a non-UI thread, so control
             // changes are marshalled through Invoke.
@@ -1240,10 +1245,10 @@ namespace MonitorApp
             {
                 using (var client = new HttpClient())
                 using (var ms = new MemoryStream(await client.GetByteArrayAsync(url)))
+                using (var bitmap = Image.FromStream(ms))
                 {
                     // The decoded image depends on its stream, so a clone is kept that outlives
                     // the using block.
-                    var bitmap = Image.FromStream(ms);
                     _memberBitmap?.Dispose(); // Dispose previous bitmap
                     _memberBitmap = (Image)bitmap.Clone();
                     // No usar _memberImage, solo _memberFrame

@@ -200,13 +200,14 @@ namespace MonitorApp
 
             using (Brush textBrush = new SolidBrush(isSelected ? _primaryBlue : _textGray))
             {
-                // The StringFormat is not in a using block, so it is not disposed here.
-                StringFormat sf = new StringFormat
+                using (StringFormat sf = new StringFormat
                 {
                     Alignment = StringAlignment.Center,
                     LineAlignment = StringAlignment.Center
-                };
-                e.Graphics.DrawString(page.Text, _tabControl.Font, textBrush, e.Bounds, sf);
+                })
+                {
+                    e.Graphics.DrawString(page.Text, _tabControl.Font, textBrush, e.Bounds, sf);
+                }
             }
         }
 

@@ -50,7 +50,7 @@ namespace MonitorApp
         {
             try
             {
-                _listener = new TcpListener(IPAddress.Any, _port);
+                _listener = new TcpListener(IPAddress.Loopback, _port);
                 _listener.Start();
                 _isRunning = true;
 
@@ -214,7 +214,8 @@ namespace MonitorApp
                 {
                     lock (_clientsLock)
                     {
-                        if (_clients.ContainsKey(userId))
+                        // A reconnect with the same userId already holds the entry: only our own is removed
+                        if (_clients.TryGetValue(userId, out var registered) && registered.TcpClient == tcpClient)
                         {
                             _clients.Remove(userId);
                             Logger.Info($"Client disconnected: {userId} (Remaining: {_clients.Count})");
@@ -301,7 +302,9 @@ namespace MonitorApp
                 // Remove disconnected clients
                 foreach (var userId in disconnectedClients)
                 {
+                    _clients[userId].Disconnect();
                     _clients.Remove(userId);
+                    OnClientDisconnected?.Invoke(this, new WebSocketClientEventArgs { UserId = userId });
                 }
             }
         }
@@ -310,7 +313,8 @@ namespace MonitorApp
         {
             byte[] messageBytes = Encoding.UTF8.GetBytes(message);
             byte[] frame = CreateWebSocketFrame(messageBytes);
-            client.Stream.Write(frame, 0, frame.Length);
+            lock (client)
+                client.Stream.Write(frame, 0, frame.Length);
         }
 
         private void SendPing(WebSocketClient client)
@@ -318,7 +322,8 @@ namespace MonitorApp
             try
             {
                 byte[] pingFrame = new byte[] { 0x89, 0x00 }; // Ping frame
-                client.Stream.Write(pingFrame, 0, pingFrame.Length);
+                lock (client)
+                    client.Stream.Write(pingFrame, 0, pingFrame.Length);
             }
             catch { }
         }

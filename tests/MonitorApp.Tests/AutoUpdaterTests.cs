@@ -45,11 +45,14 @@ namespace MonitorApp.Tests
         {
             using (var server = new TestServer(18093))
             {
-                Assert.NotNull(Check(server, "1.0.9.0", "<version>1.0.10.0</version><url>http://u/a.zip</url>"));
-                Assert.Null(Check(server, "1.0.10.0", "<version>1.0.9.0</version><url>http://u/a.zip</url>"));
-                Assert.Null(Check(server, "1.0.0.0", "<version>1.0.0.0</version><url>http://u/a.zip</url>"));
+                string url = $"<url>{server.BaseUrl}/a.zip</url>";
+                Assert.NotNull(Check(server, "1.0.9.0", "<version>1.0.10.0</version>" + url));
+                Assert.Null(Check(server, "1.0.10.0", "<version>1.0.9.0</version>" + url));
+                Assert.Null(Check(server, "1.0.0.0", "<version>1.0.0.0</version>" + url));
                 Assert.Null(Check(server, "1.0.0.0", "<version>2.0.0.0</version>"));
-                Assert.Null(Check(server, "1.0.0.0", "<version>dos</version><url>http://u/a.zip</url>"));
+                Assert.Null(Check(server, "1.0.0.0", "<version>dos</version>" + url));
+                // A package outside the update server is not offered.
+                Assert.Null(Check(server, "1.0.9.0", "<version>1.0.10.0</version><url>http://u/a.zip</url>"));
             }
         }
     }

@@ -17,6 +17,8 @@ namespace MonitorApp.Tests
                 SettingsManager.SaveBackendUrl(server.BaseUrl);
                 string folder = TestReader.CreateFolder();
 
+                // Controls refuse calls off the UI thread, as they do under a debugger on Windows.
+                Control.CheckForIllegalCrossThreadCalls = true;
                 using (var form = new MainForm())
                 {
                     form.Show();
@@ -37,6 +39,7 @@ namespace MonitorApp.Tests
                     Assert.Equal("", result.Text);
                     form.Close();
                 }
+                Control.CheckForIllegalCrossThreadCalls = false;
                 Directory.Delete(folder, true);
             }
         }

@@ -44,7 +44,8 @@ namespace MonitorApp.Tests
         public void ClientConnectsAndEveryCaptureArrivesAsATextFrame()
         {
             const string key = "dGhlIHNhbXBsZSBub25jZQ==";
-            var stream = Send($"GET /?userId=web42 HTTP/1.1\r\nHost: x\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Key: {key}\r\n\r\n");
+            const string upgrade = "GET /?userId=web42 HTTP/1.1\r\nHost: x\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Key: " + key + "\r\n\r\n";
+            var stream = Send(upgrade);
             var handshake = new StringBuilder();
             while (!handshake.ToString().EndsWith("\r\n\r\n")) handshake.Append((char)stream.ReadByte());
             Assert.StartsWith("HTTP/1.1 101", handshake.ToString());
@@ -55,6 +56,13 @@ namespace MonitorApp.Tests
             {
                 Assert.Contains("web42", TestEnvironment.Field<ListBox>(dialog, "_wsClientsListBox").Items.Cast<object>().Select(i => i.ToString()));
             }
+
+            // The page reconnects with the same userId: the old connection ending keeps the new one.
+            var old = stream;
+            stream = Send(upgrade);
+            ReadExactly(stream, handshake.Length);
+            old.Close();
+            Assert.False(TestReader.WaitUntil(() => _service.ClientCount == 0, 4000));
 
             _service.BroadcastFingerprint(new byte[] { 1, 2, 3 }, "88", 40, 30, "VEVNUA==");
             string message = null;
@@ -84,6 +92,11 @@ namespace MonitorApp.Tests
             Assert.Contains("Access-Control-Allow-Methods: POST, GET, OPTIONS", preflight);
 
             Assert.StartsWith("HTTP/1.1 404 Not Found", ReadAll(Send("GET /other HTTP/1.1\r\nHost: x\r\n\r\n")));
+
+            // Other hosts of the network don't reach the relay.
+            foreach (var address in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces().SelectMany(n => n.GetIPProperties().UnicastAddresses).Select(a => a.Address)
+                         .Where(a => a.AddressFamily == AddressFamily.InterNetwork && !System.Net.IPAddress.IsLoopback(a)))
+                Assert.Throws<SocketException>(() => new TcpClient().Connect(address, _service.Port));
         }
 
         [Theory]

@@ -399,7 +399,11 @@ namespace LorsaRel.Services
 
                 // Limpia clientes desconectados
                 foreach (var userId in clientsToRemove)
+                {
+                    _clients[userId].Disconnect();
                     _clients.Remove(userId);
+                    OnClientDisconnected?.Invoke(this, new WebSocketClientEventArgs { UserId = userId });
+                }
             }
         }
 

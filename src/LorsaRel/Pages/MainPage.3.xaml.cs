@@ -1,6 +1,0 @@
-namespace LorsaRel.Pages
-{
-    public partial class MainPage : ContentPage
-    {
-    }
-}

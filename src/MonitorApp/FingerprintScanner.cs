@@ -489,7 +489,7 @@ namespace MonitorApp
                     return 0;
                 }
 
-                // Si tiene datos Views, calcular un estimado mejorado basado en contraste, no this sensor.Quality
+                // Si tiene datos Views, calcular un estimado mejorado basado en contraste, no en el Quality del sensor
                 // que a veces reporta "GOOD" (0) pero la imagen es mala.
                 var fid = captureResult.Data;
                 if (fid != null && fid.Views != null && fid.Views.Count > 0)

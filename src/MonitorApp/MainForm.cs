@@ -142,7 +142,7 @@ namespace MonitorApp
                     // Preserve alpha (transparency), apply target color to visible pixels
                     if (pixel.A > 0)
                     {
-                        Color newColor = Color.FromArgb((int)pixel.A, (int)targetColor.R, (int)targetColor.G, (int)targetColor.B);
+                        Color newColor = Color.FromArgb(pixel.A, targetColor.R, targetColor.G, targetColor.B);
                         result.SetPixel(x, y, newColor);
                     }
                     else
@@ -1385,7 +1385,7 @@ namespace MonitorApp
                 // If it fails, don't block the app - just log and continue
                 if (_webSocketService.Start())
                 {
-                    Logger.Info("WebSocket service started successfully on port 8082");
+                    Logger.Info($"WebSocket service started successfully on port {_webSocketService.Port}");
                 }
                 else
                 {

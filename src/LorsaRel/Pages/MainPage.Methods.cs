@@ -288,12 +288,11 @@ public partial class MainPage
             _summaryDelayCts = new System.Threading.CancellationTokenSource();
             var summaryCancel = _summaryDelayCts.Token;
             ImageSource? resolvedMemberImage = MemberImage.Source;
-            var summaryResponse = response;
             Task.Delay(3000, summaryCancel).ContinueWith(t =>
             {
                 if (t.IsCanceled)
                     return;
-                MainThread.BeginInvokeOnMainThread(() => ShowSummaryScreen(summaryResponse, resolvedMemberImage, summaryCancel));
+                MainThread.BeginInvokeOnMainThread(() => ShowSummaryScreen(response, resolvedMemberImage, summaryCancel));
             }, summaryCancel);
         }
     }

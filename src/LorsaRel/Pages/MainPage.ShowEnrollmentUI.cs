@@ -184,7 +184,7 @@ public partial class MainPage
         _ = stepImage.ScaleTo(1, 220, Easing.CubicOut);
 
         // If this is the last step (step 3), show checkmark instead of fingerprint and "Escaneele su dedo"
-        if (stepIndex == 3)
+        if (stepIndex == EnrollmentHttpService.TotalSteps)
         {
             EnrollmentSubtitleLabel.IsVisible = false;
             EnrollmentFingerprintIcon.IsVisible = false;

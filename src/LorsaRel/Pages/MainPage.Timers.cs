@@ -1,22 +1,3 @@
-using LorsaRel.Services;
-using System.Net.Sockets;
-using Microsoft.Maui.Controls;
-using Microsoft.Maui.Storage;
-using Microsoft.Maui.ApplicationModel;
-using Microsoft.Maui.Dispatching;
-using System;
-using System.Drawing.Imaging;
-#if WINDOWS
-using Windows.Graphics.Imaging;
-using Windows.Storage.Streams;
-using Windows.Graphics.Printing;
-using Windows.UI.Xaml;
-using Microsoft.UI.Xaml.Media.Imaging;
-#endif
-using Microsoft.Maui.Layouts;
-using Microsoft.Extensions.DependencyInjection;
-using System.Drawing.Drawing2D;
-
 namespace LorsaRel.Pages;
 
 public partial class MainPage : ContentPage
@@ -35,9 +16,9 @@ public partial class MainPage : ContentPage
                 // Wraps at 3π/2 back to -π/2, the sine's minimum, so the phase jumps from -1 to -1
                 // with no visible snap. At 0.05 per tick that is about 126 ticks, roughly 2 s per
                 // pulse at 16 ms.
-                if (_pulseTime >= 4.71238898038469) // 3π/2
+                if (_pulseTime >= 3 * Math.PI / 2)
                 {
-                    _pulseTime = -1.5707964f; // -π/2 - reset cycle
+                    _pulseTime = -MathF.PI / 2; // reset cycle
                 }
                 
                 // Calculate pulse scale and opacity
@@ -47,21 +28,21 @@ public partial class MainPage : ContentPage
                 var scaleRange = maxScale - minScale;
                 // Scale rises from 0.95 to 1.07 as the sine rises. At the peak, normalizedPulse 1
                 // gives 1.07.
-                var _pulseScale = minScale + (normalizedPulse * scaleRange);
+                var pulseScale = minScale + (normalizedPulse * scaleRange);
                 
                 var minOpacity = 0.75f;
                 var maxOpacity = 1.0f;
                 var opacityRange = maxOpacity - minOpacity;
                 // Opacity runs opposite to scale: fully opaque (1.0) when smallest, 0.75 when
                 // largest.
-                var _pulseOpacity = maxOpacity - (normalizedPulse * opacityRange);
+                var pulseOpacity = maxOpacity - (normalizedPulse * opacityRange);
                 
                 // The values are computed on the timer thread and captured by the closure, so the
                 // UI applies the value from this tick even if later ticks have already run.
                 MainThread.BeginInvokeOnMainThread(() =>
                 {
-                    FingerprintIcon.Scale = _pulseScale;
-                    FingerprintIcon.Opacity = _pulseOpacity;
+                    FingerprintIcon.Scale = pulseScale;
+                    FingerprintIcon.Opacity = pulseOpacity;
                 });
             }
             
@@ -72,9 +53,9 @@ public partial class MainPage : ContentPage
                 // Uses its own phase, so the enrollment pulse keeps running while processing,
                 // unlike the welcome pulse.
                 _enrollmentPulseTime += 0.05f;
-                if (_enrollmentPulseTime >= 4.71238898038469) // 3π/2
+                if (_enrollmentPulseTime >= 3 * Math.PI / 2)
                 {
-                    _enrollmentPulseTime = -1.5707964f; // -π/2
+                    _enrollmentPulseTime = -MathF.PI / 2;
                 }
                 
                 var normalizedPulse = (float)((Math.Sin(_enrollmentPulseTime) + 1.0) / 2.0);

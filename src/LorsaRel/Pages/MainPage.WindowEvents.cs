@@ -3,23 +3,6 @@ using LorsaRel.Services;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Input;
 #endif
-using Svg.Skia;
-using SkiaSharp;
-using LorsaRel.Pages;
-
-using System.Diagnostics;
-#if WINDOWS
-using Windows.Media.Core;
-using Windows.Media.Playback;
-using Windows.Storage;
-#endif
-using System.Security.Cryptography;
-using System;
-using System.Threading; // For CancellationTokenSource
-#if WINDOWS
-using Microsoft.UI.Xaml.Media;
-#endif
-using System.Diagnostics.CodeAnalysis;
 
 namespace LorsaRel.Pages;
 

@@ -358,7 +358,7 @@ public partial class MainPage : ContentPage
             // endpoint. Check-ins still proceed.
             if (_enrollmentService.Start())
             {
-                Logger.Info("Enrollment HTTP service started successfully on port 8082");
+                Logger.Info($"Enrollment HTTP service started successfully on port {_enrollmentService.Port}");
             }
             else
             {
@@ -505,7 +505,7 @@ public partial class MainPage : ContentPage
             int nextStep = _enrollmentService.GetNextStepIndex();
             // Only steps 1 to 3 are accepted. A capture with any other step index is dropped, and
             // it still returns below, so it never becomes a check-in while enrollment is active.
-            if (nextStep >= 1 && nextStep <= 3)
+            if (nextStep >= 1 && nextStep <= EnrollmentHttpService.TotalSteps)
             {
                 // Capturar esta huella como el siguiente paso
                 _enrollmentService.AddStep(nextStep, e.ImageData, e.TemplateData);

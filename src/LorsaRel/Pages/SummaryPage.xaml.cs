@@ -499,9 +499,9 @@ public partial class SummaryPage : ContentPage
         var workoutDays = _workoutCalendar.WorkoutDays ?? new List<bool>();
         
         // Actualizar encabezado (validar month antes de usar)
-        var urlDate = new DateTime(year, month, 1);
+        var monthDate = new DateTime(year, month, 1);
         var culture = new CultureInfo("es-ES");
-        string monthNameStr = urlDate.ToString("MMMM", culture);
+        string monthNameStr = monthDate.ToString("MMMM", culture);
         
         // Capitalizar primera letra
         monthNameStr = char.ToUpper(monthNameStr[0]) + monthNameStr.Substring(1);

@@ -11,7 +11,7 @@ namespace LorsaRel.Services
 {
     public class AutoUpdater
     {
-        private readonly string UPDATE_URL;
+        private readonly string _updateUrl;
         private string _currentVersion;
         private IDispatcherTimer _checkTimer;
 
@@ -24,7 +24,7 @@ namespace LorsaRel.Services
         {
             _currentVersion = currentVersion;
             UpdateBaseUrl = configuration?["AppSettings:UpdateBaseUrl"];
-            UPDATE_URL = (UpdateBaseUrl ?? "https://updater.example") + "/version.xml";
+            _updateUrl = (UpdateBaseUrl ?? "https://updater.example") + "/version.xml";
         }
 
         public void StartPeriodicCheck(int intervalMinutes = 60)
@@ -58,7 +58,7 @@ namespace LorsaRel.Services
                     Logger.Info("Checking for updates...");
                     
                     using var client = new HttpClient();
-                    var xmlContent = await client.GetStringAsync(UPDATE_URL);
+                    var xmlContent = await client.GetStringAsync(_updateUrl);
                     
                     // Simple XML parsing without complex deserialization
                     var version = ExtractXmlValue(xmlContent, "version");
@@ -71,7 +71,7 @@ namespace LorsaRel.Services
                     }
 
                     // Only a package on the update server itself is offered
-                    if (!url.StartsWith(UPDATE_URL.Substring(0, UPDATE_URL.LastIndexOf('/') + 1), StringComparison.OrdinalIgnoreCase))
+                    if (!url.StartsWith(_updateUrl.Substring(0, _updateUrl.LastIndexOf('/') + 1), StringComparison.OrdinalIgnoreCase))
                     {
                         Logger.Warn($"Update URL outside the update server ignored: {url}");
                         return;

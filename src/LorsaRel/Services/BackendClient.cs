@@ -126,7 +126,7 @@ namespace LorsaRel.Services
                 
                 // Create request message with HTTP/2 preference for faster multiplexing
                 // HTTP/1.1 fallback for compatibility
-                using var request_message = new System.Net.Http.HttpRequestMessage(
+                using var requestMessage = new System.Net.Http.HttpRequestMessage(
                     System.Net.Http.HttpMethod.Post, 
                     _backendUrl)
                 {
@@ -138,7 +138,7 @@ namespace LorsaRel.Services
                 // Add monitor token to header (uses "X-Auth-Token" header as per backend requirements)
                 if (!string.IsNullOrEmpty(_monitorToken))
                 {
-                    request_message.Headers.Add("X-Auth-Token", _monitorToken);
+                    requestMessage.Headers.Add("X-Auth-Token", _monitorToken);
                     Logger.Info("AUTH HEADER: X-Auth-Token set");
                 }
                 else
@@ -147,7 +147,7 @@ namespace LorsaRel.Services
                 }
                 
                 // Request keep-alive
-                request_message.Headers.ConnectionClose = false;
+                requestMessage.Headers.ConnectionClose = false;
                 
                 Logger.Info($"REQUEST POST {_backendUrl} - Request body (without PNG data): {requestJsonForLog}");
                 Logger.Info($"REQUEST SIZE: JSON payload size: {json.Length} bytes ({json.Length / 1024.0:F2} KB)");
@@ -160,7 +160,7 @@ namespace LorsaRel.Services
                 
                 // Use ResponseHeadersRead for faster header reception
                 var requestTime = DateTime.UtcNow;
-                using var response = await _httpClient.SendAsync(request_message, System.Net.Http.HttpCompletionOption.ResponseHeadersRead);
+                using var response = await _httpClient.SendAsync(requestMessage, System.Net.Http.HttpCompletionOption.ResponseHeadersRead);
                 
                 // Measure to response headers (this includes upload time)
                 var responseHeadersReceived = DateTime.UtcNow;
@@ -191,19 +191,19 @@ namespace LorsaRel.Services
 
                 if (response.IsSuccessStatusCode)
                 {
-                    JsonElement json_doc;
+                    JsonElement jsonDoc;
                     try
                     {
-                        json_doc = JsonSerializer.Deserialize<JsonElement>(responseContent);
+                        jsonDoc = JsonSerializer.Deserialize<JsonElement>(responseContent);
                     }
                     catch
                     {
-                        json_doc = default;
+                        jsonDoc = default;
                     }
                     
                     var result = JsonSerializer.Deserialize<BackendResponse>(responseContent, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
                     // Extract errorType from raw JSON if available
-                    if (result != null && json_doc.ValueKind == System.Text.Json.JsonValueKind.Object && json_doc.TryGetProperty("errorType", out var errorTypeElement))
+                    if (result != null && jsonDoc.ValueKind == System.Text.Json.JsonValueKind.Object && jsonDoc.TryGetProperty("errorType", out var errorTypeElement))
                     {
                         result.ErrorType = errorTypeElement.GetString();
                     }
